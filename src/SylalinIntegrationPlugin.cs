@@ -135,7 +135,7 @@ namespace Resto.Front.Api.Sylalin {
     private bool IsAllOrdersOnTableWasClosed(Guid tableId) {
       // Looks only at each order's first table; with no open orders on the table, All returns
       // true.
-      return PluginContext.Operations.GetOrders(false, false).Where(o => o.Tables[0].Id == tableId).All(IsClosedOrder);
+      return PluginContext.Operations.GetOrders(false, false).Where(o => o.Tables.Count > 0 && o.Tables[0].Id == tableId).All(IsClosedOrder);
     }
 
     private void SendNewOrderMessage(IOrder order) {

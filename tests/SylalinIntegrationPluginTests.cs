@@ -92,6 +92,8 @@ namespace Resto.Front.Api.Sylalin.Tests {
 
     [Fact]
     public void ClosingIsSentWhenNoOpenOrderIsLeftOnTheTable() {
+      // A delivery order has no table; it stays open.
+      Change(new Order { Status = OrderStatus.New });
       var first = NewOrder(6);
       Change(first);
       var second = NewOrder(6);
